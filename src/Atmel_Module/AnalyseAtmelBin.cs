@@ -59,8 +59,8 @@ namespace Atmel_Module
             }
         }
 
-        private string _downloadCommand = "\x1BArg\x1B\x1Bdownload\r\n\x1B$DN";
-        private string _runbinCommand = "\x1BArg\x1B\x1Brunabin";
+        private string _downloadCommand = "\u001BArg\u001B\u001Bdownload\r\n\u001B$DN";
+        private string _runbinCommand = "\u001BArg\u001B\u001Brunabin";
 
         #region Constructor/Destructor
         public AnalyseAtmelBin(string[] listFile)
@@ -210,6 +210,10 @@ namespace Atmel_Module
                     {
                         temp = null;
                     }
+                }
+                else
+                {
+                    temp = null;
                 }
             }
             catch
