@@ -46,9 +46,9 @@ static uintptr_t last_notification;
 static int parse_guid(const char *text, GUID *guid)
 {
     unsigned int d[11];
-    if (sscanf(text, "{%8x-%4x-%4x-%2x%2x-%2x%2x%2x%2x%2x%2x}", &d[0], &d[1], &d[2], &d[3], &d[4],
-               &d[5], &d[6], &d[7], &d[8], &d[9], &d[10]) != 11 &&
-        sscanf(text, "%8x-%4x-%4x-%2x%2x-%2x%2x%2x%2x%2x%2x", &d[0], &d[1], &d[2], &d[3], &d[4],
+    if (*text == '{')
+        text++;
+    if (sscanf(text, "%8x-%4x-%4x-%2x%2x-%2x%2x%2x%2x%2x%2x", &d[0], &d[1], &d[2], &d[3], &d[4],
                &d[5], &d[6], &d[7], &d[8], &d[9], &d[10]) != 11)
         return 0;
     guid->Data1 = d[0];
