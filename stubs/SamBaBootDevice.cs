@@ -26,7 +26,6 @@ namespace Stubs
         readonly List<byte> command = new List<byte>();
         uint dataAddress;
         int dataLeft;
-        uint? streamAddress;
 
         /// <summary>
         /// Flash content, 0xFF where erased.
@@ -77,11 +76,6 @@ namespace Stubs
             {
                 buffer[offset + read] = replies.Dequeue();
             }
-            for (; read < count && streamAddress.HasValue; read++)
-            {
-                buffer[offset + read] = ReadByte(streamAddress.Value);
-                streamAddress++;
-            }
             return read;
         }
 
@@ -106,8 +100,7 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Bytes after S's header are data; a command starts with its letter and ends with '#'; four
-        /// bytes that begin no command are the address from which Read streams memory.
+        /// Bytes after S's header are data; a command starts with its letter and ends with '#'.
         /// </summary>
         void Take(byte value)
         {
@@ -118,24 +111,22 @@ namespace Stubs
                 return;
             }
             command.Add(value);
-            if ("NWwSG".IndexOf((char)command[0]) >= 0)
+            if (value == '#')
             {
-                if (value == '#')
-                {
-                    Run(Encoding.ASCII.GetString(command.ToArray()));
-                    command.Clear();
-                }
-            }
-            else if (command.Count == 4)
-            {
-                streamAddress = (uint)(command[0] << 24 | command[1] << 16 | command[2] << 8 | command[3]);
+                Run(Encoding.ASCII.GetString(command.ToArray()));
                 command.Clear();
             }
         }
 
+        /// <summary>
+        /// Commands other than N, W, w, S, R and G are not answered.
+        /// </summary>
         void Run(string text)
         {
-            streamAddress = null;
+            if ("NWwSRG".IndexOf(text[0]) < 0)
+            {
+                return;
+            }
             if (text[0] == 'N')
             {
                 if (!Silent)
@@ -161,6 +152,12 @@ namespace Stubs
                 case 'S':
                     dataAddress = addr;
                     dataLeft = Convert.ToInt32(args[1], 16);
+                    break;
+                case 'R':
+                    for (uint i = 0; i < Convert.ToUInt32(args[1], 16); i++)
+                    {
+                        replies.Enqueue(ReadByte(addr + i));
+                    }
                     break;
                 case 'G':
                     LastGoAddress = addr;

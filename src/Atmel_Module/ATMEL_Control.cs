@@ -198,8 +198,8 @@ namespace Atmel_Module
 
         /// <summary>
         /// Copies writesize bytes from array at offset into the routine's buffer and programs them
-        /// at flashaddr. On the 9260, writesize is set to 0 on failure; on the 9X60 it may be
-        /// reduced to NANDFlashWriteSize.
+        /// at flashaddr. On the 9X60, writesize may be reduced to NANDFlashWriteSize; a failure
+        /// leaves it as written, so the caller moves on past the chunk.
         /// </summary>
         public static bool Write_Flash(uint flashaddr, byte[] array, uint offset, ref uint writesize)
         {
@@ -226,7 +226,6 @@ namespace Atmel_Module
 
                 if (writesize != read_i)
                 {
-                    writesize = 0;
                     return false;
                 }
                 else
@@ -407,7 +406,8 @@ namespace Atmel_Module
 
         /// <summary>
         /// Erases every block covered by the converted image, then writes it chunk by chunk;
-        /// failures are shown but do not stop the loop, and the method always returns true.
+        /// failures are shown but do not stop the loop, except a 9260 erase failure, which gives
+        /// no block size to move on by and returns false.
         /// </summary>
         static bool download_File2Flash(byte[] array)
         {
@@ -428,7 +428,7 @@ namespace Atmel_Module
             //Erase Flash
             Console.WriteLine("+Erase Flash:");
             // erasesize comes from each erase call and is used as the step; a 9260 failure returns
-            // 0, which would not advance i.
+            // 0, which would not advance i, so the image stops there.
             for (i = flashaddr; i < (flashaddr + datasize); i += erasesize)
             {
                 if (!Erase_Flash(i, out erasesize))
@@ -438,6 +438,10 @@ namespace Atmel_Module
 
                     string show_text = string.Format("Addr:0x{0:X8}, Erase Fail...", i);
                     MessageBox.Show(show_text, Resources.MSG_ERROR, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                    if (erasesize == 0)
+                    {
+                        return false;
+                    }
                 }
                 else
                 {

@@ -247,7 +247,15 @@ namespace Atmel_Module
                                                             strmInputStream,
                                                             System.IO.Compression.CompressionMode.Decompress,
                                                             true);
-                int read = StrmZipStream.Read(output, offset, output.Length - offset);
+                // One read may return less than asked, so reads go on until the output is full
+                // or the data ends.
+                int read = offset;
+                int count;
+                do
+                {
+                    count = StrmZipStream.Read(output, read, output.Length - read);
+                    read += count;
+                } while (count > 0 && read < output.Length);
                 StrmZipStream.Close();
                 strmInputStream.Close();
 
@@ -368,6 +376,7 @@ namespace Atmel_Module
             UInt32 AvailAbinSize = 0;
 
             byte[] temp = null;
+            _listInvalidNames = null;
             foreach (string strFiles in _listBinFile)
             {
                 temp = CheckAtemlBin(strFiles);

@@ -20,35 +20,36 @@ namespace Atmel_Module
             List<SerialDeviceInfo> devices = new List<SerialDeviceInfo>();
 
             //get Device of type ports from Win32_PnPEntity
-            ManagementObjectSearcher mos = new ManagementObjectSearcher("Select * From Win32_PnPEntity");
-            ManagementObjectCollection moc = mos.Get();
-
-            int index = 0;
-            foreach (ManagementObject managementObject in moc)
+            // The searcher, the collection and each management object are disposed on every
+            // exit, an exception during the query or loop included.
+            using (ManagementObjectSearcher mos = new ManagementObjectSearcher("Select * From Win32_PnPEntity"))
+            using (ManagementObjectCollection moc = mos.Get())
             {
-                string deviceID = (string)managementObject.GetPropertyValue("DeviceID");
-                string pnpDeviceID = (string)managementObject.GetPropertyValue("PNPDeviceID");
-                string description = (string)managementObject.GetPropertyValue("Name");  // same as the one in Device Manager
-
-                Debug.WriteLine("index=" + index.ToString(CultureInfo.InvariantCulture));
-                Debug.WriteLine("DeviceID=" + deviceID);
-                Debug.WriteLine("PNPDeviceID=" + pnpDeviceID);
-                Debug.WriteLine("Name=" + description);
-
-                if (!string.IsNullOrEmpty(description) && description.Contains("(COM"))
+                int index = 0;
+                foreach (ManagementObject managementObject in moc)
                 {
-                    // For example "USB Serial (COM5)" gives "COM5"; the WMI DeviceID is replaced
-                    // by this name.
-                    deviceID = description.Substring(description.LastIndexOf("(COM")).Replace("(", string.Empty).Replace(")", string.Empty);
-                    devices.Add(new SerialDeviceInfo(deviceID, pnpDeviceID, description));
-                }
-                index++;
-            }
+                    using (managementObject)
+                    {
+                        string deviceID = (string)managementObject.GetPropertyValue("DeviceID");
+                        string pnpDeviceID = (string)managementObject.GetPropertyValue("PNPDeviceID");
+                        string description = (string)managementObject.GetPropertyValue("Name");  // same as the one in Device Manager
 
-            // The WMI searcher and collection are disposed only on normal exit; an exception
-            // during the query or loop skips this.
-            moc.Dispose();
-            mos.Dispose();
+                        Debug.WriteLine("index=" + index.ToString(CultureInfo.InvariantCulture));
+                        Debug.WriteLine("DeviceID=" + deviceID);
+                        Debug.WriteLine("PNPDeviceID=" + pnpDeviceID);
+                        Debug.WriteLine("Name=" + description);
+
+                        if (!string.IsNullOrEmpty(description) && description.Contains("(COM"))
+                        {
+                            // For example "USB Serial (COM5)" gives "COM5"; the WMI DeviceID is replaced
+                            // by this name.
+                            deviceID = description.Substring(description.LastIndexOf("(COM")).Replace("(", string.Empty).Replace(")", string.Empty);
+                            devices.Add(new SerialDeviceInfo(deviceID, pnpDeviceID, description));
+                        }
+                        index++;
+                    }
+                }
+            }
 
             return devices;
         }

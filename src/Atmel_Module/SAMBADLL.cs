@@ -58,6 +58,10 @@ namespace Atmel_Module
             byte[] receive = new byte[3];
             connection.Write(cmd, 0, cmd.Length);
             readLength = connection.Read(receive, 0, 2); // before 0x0D, 0x0A
+            if (1 == readLength)
+            {
+                readLength += connection.Read(receive, 1, 1);
+            }
             if (2 != readLength ||
                 0x0A != receive[0] ||
                 0x0D != receive[1])
@@ -167,9 +171,11 @@ namespace Atmel_Module
         // Read Binary Data
         public void Read_Data(UInt32 addr, byte[] data, int size)
         {
-            // The address goes out as four raw bytes with no command letter. Exactly size bytes
-            // must then come back, or it throws.
-            WriteAddress(addr);
+            // Address and size go out as eight hex digits each, as for Write_Data. Exactly size
+            // bytes must then come back, or it throws.
+            string strCmd = "R" + addr.ToString("X8", System.Globalization.CultureInfo.InvariantCulture)
+                            + "," + size.ToString("X8", System.Globalization.CultureInfo.InvariantCulture) + "#";
+            connection.Write(encode.GetBytes(strCmd));
             int lenght = 0;
             while (size != lenght)
             {
