@@ -72,8 +72,8 @@ namespace Common_Method
             if (control is MenuStrip)
             {
                 MenuStrip menuStrip = (MenuStrip)control;
-                foreach (ToolStripMenuItem toolStripMenuItem in menuStrip.Items)
-                    this.ApplyToolStripResource(toolStripMenuItem, rm);
+                foreach (ToolStripItem toolStripItem in menuStrip.Items)
+                    this.ApplyToolStripResource(toolStripItem, rm);
             }
             // If Control is ToolStrip.
             else if (control is ToolStrip)

@@ -17,9 +17,15 @@ namespace Common_Method
             object o;
             int size = Marshal.SizeOf(type);
             IntPtr ip = Marshal.AllocHGlobal(size);
-            Marshal.Copy(array, offset, ip, size);
-            o = Marshal.PtrToStructure(ip, type);
-            Marshal.FreeHGlobal(ip);
+            try
+            {
+                Marshal.Copy(array, offset, ip, size);
+                o = Marshal.PtrToStructure(ip, type);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ip);
+            }
             return o;
         }
 
@@ -32,11 +38,17 @@ namespace Common_Method
         {
             int size = Marshal.SizeOf(obj);
             IntPtr ip = Marshal.AllocHGlobal(size);
-            // fDeleteOld is false because the block was just allocated and holds no earlier
-            // structure whose references would need releasing.
-            Marshal.StructureToPtr(obj, ip, false);
-            Marshal.Copy(ip, array, 0, size);
-            Marshal.FreeHGlobal(ip);
+            try
+            {
+                // fDeleteOld is false because the block was just allocated and holds no earlier
+                // structure whose references would need releasing.
+                Marshal.StructureToPtr(obj, ip, false);
+                Marshal.Copy(ip, array, 0, size);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ip);
+            }
         }
 
         /// <summary>

@@ -188,12 +188,14 @@ namespace Common_Method
             try
             {
                 ptrDataBuff = Marshal.AllocHGlobal(DataBufferMaxSize);
+                // Zeroed, so that the whole buffer can be read past the value's separating nulls.
+                Marshal.Copy(new byte[DataBufferMaxSize], 0, ptrDataBuff, DataBufferMaxSize);
 
                 if (DeviceManagementApiDeclarations.SetupDiGetDeviceRegistryProperty(DeviceInfoSet, ref DevInfo, Prop,
                     out dataType, ptrDataBuff, (uint)DataBufferMaxSize, IntPtr.Zero)
                     && (dataType == DeviceManagementApiDeclarations.REG_MULTI_SZ))
                 {
-                    strBuffer = Marshal.PtrToStringAuto(ptrDataBuff);
+                    strBuffer = Marshal.PtrToStringAuto(ptrDataBuff, DataBufferMaxSize / Marshal.SystemDefaultCharSize);
                 }
                 else
                 {
