@@ -118,15 +118,8 @@ namespace Stubs
             }
         }
 
-        /// <summary>
-        /// Commands other than N, W, w, S, R and G are not answered.
-        /// </summary>
         void Run(string text)
         {
-            if ("NWwSRG".IndexOf(text[0]) < 0)
-            {
-                return;
-            }
             if (text[0] == 'N')
             {
                 if (!Silent)
