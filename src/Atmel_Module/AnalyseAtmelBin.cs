@@ -98,12 +98,12 @@ namespace Atmel_Module
         /// </summary>
         private static int Splitsize(int size, int splitSize)
         {
-            return (int)((size + splitSize - 1) / splitSize) * splitSize;
+            return (size + splitSize - 1) / splitSize * splitSize;
         }
 
         private static uint Splitsize(uint size, uint splitSize)
         {
-            return (uint)((size + splitSize - 1) / splitSize) * splitSize;
+            return (size + splitSize - 1) / splitSize * splitSize;
         }
 
         private static Encoding encode = Encoding.ASCII;
@@ -203,9 +203,8 @@ namespace Atmel_Module
                 temp = File.ReadAllBytes(filename);
                 if (temp.Length >= binheadsize)
                 {
-                    BinHead binhead = new BinHead();
-                    binhead = (BinHead)Common_Method.ConvertFunction.ByteArrayToStructure(temp,
-                            binhead.GetType(), 0);
+                    BinHead binhead = (BinHead)Common_Method.ConvertFunction.ByteArrayToStructure(temp,
+                            typeof(BinHead), 0);
                     if (!IsAtmelHead(binhead) || !IsAtmelAvailData(binhead, temp, binheadsize))
                     {
                         temp = null;
@@ -300,9 +299,8 @@ namespace Atmel_Module
                     file.Seek(address, SeekOrigin.Begin);
                     file.Read(temp, 0, (int)binheadsize);
 
-                    binhead = new BinHead();
                     binhead = (BinHead)Common_Method.ConvertFunction.ByteArrayToStructure(temp,
-                            binhead.GetType(), 0);
+                            typeof(BinHead), 0);
 
                     if (IsAtmelHead(binhead))
                     {
@@ -392,10 +390,8 @@ namespace Atmel_Module
                 {
                     if (skipSpecialFontFile)
                     {
-                        BinHead binhead;
-                        binhead = new BinHead();
-                        binhead = (BinHead)Common_Method.ConvertFunction.ByteArrayToStructure(temp,
-                                binhead.GetType(), 0);
+                        BinHead binhead = (BinHead)Common_Method.ConvertFunction.ByteArrayToStructure(temp,
+                                typeof(BinHead), 0);
                         if (TYPE_FONT == binhead.type && SUBTYPE_SPECIAL == binhead.subtype)
                         {
                             ++invalidcounter;
@@ -423,19 +419,18 @@ namespace Atmel_Module
             {
                 // The download command carries the image count as two hex digits and the total
                 // size as eight. Three files of 0x52000 bytes in all give "03" and "00052000".
-                BinCommand electrbins = new BinCommand();
-                int lenght = System.Runtime.InteropServices.Marshal.SizeOf(typeof(BinHead));
-                temp = new byte[lenght];
-                electrbins = (BinCommand)Common_Method.ConvertFunction.ByteArrayToStructure(temp,
-                        electrbins.GetType(), 0);
-                encode.GetBytes(_downloadCommand, 0, _downloadCommand.Length, electrbins.command, 0);
+                int length = System.Runtime.InteropServices.Marshal.SizeOf(typeof(BinHead));
+                temp = new byte[length];
+                BinCommand binCommand = (BinCommand)Common_Method.ConvertFunction.ByteArrayToStructure(temp,
+                        typeof(BinCommand), 0);
+                encode.GetBytes(_downloadCommand, 0, _downloadCommand.Length, binCommand.command, 0);
                 string strdata = vailidcounter.ToString("X2", System.Globalization.CultureInfo.InvariantCulture);
-                encode.GetBytes(strdata, 0, strdata.Length, electrbins.count, 0);
+                encode.GetBytes(strdata, 0, strdata.Length, binCommand.count, 0);
                 strdata = AvailAbinSize.ToString("X8", System.Globalization.CultureInfo.InvariantCulture);
-                encode.GetBytes(strdata, 0, strdata.Length, electrbins.size, 0);
+                encode.GetBytes(strdata, 0, strdata.Length, binCommand.size, 0);
 
                 temp = new byte[System.Runtime.InteropServices.Marshal.SizeOf(typeof(BinCommand))];
-                Common_Method.ConvertFunction.StructureToByteArray(electrbins, ref temp);
+                Common_Method.ConvertFunction.StructureToByteArray(binCommand, ref temp);
             }
             else
             {
@@ -465,8 +460,8 @@ namespace Atmel_Module
         {
             // Expects IsAtmelBin to have filled and sorted the list. With the command plus at most
             // one image there is nothing to compare.
-            UInt32 currentaddr = 0;
-            UInt32 previousaddr = 0;
+            UInt32 endaddr = 0;
+            UInt32 startaddr = 0;
             int index;
 
             int count = _listAvailAbin.Count();
@@ -476,17 +471,17 @@ namespace Atmel_Module
             }
 
             index = 1; // index = 0 is command.elf
-            currentaddr = _listAvailAbin[index].binhead.flashaddr
-                         + _listAvailAbin[index].binhead.size;
+            endaddr = _listAvailAbin[index].binhead.flashaddr
+                     + _listAvailAbin[index].binhead.size;
             for (index = 2; index < count; ++index)
             {
-                previousaddr = _listAvailAbin[index].binhead.flashaddr;
+                startaddr = _listAvailAbin[index].binhead.flashaddr;
                 // An image ending exactly where the next starts also counts. 0x20000 with size
                 // 0x10000 ends at 0x30000, which meets an image at 0x30000.
-                if (currentaddr >= previousaddr)
+                if (endaddr >= startaddr)
                     return true;
-                currentaddr = _listAvailAbin[index].binhead.flashaddr
-                             + _listAvailAbin[index].binhead.size;
+                endaddr = _listAvailAbin[index].binhead.flashaddr
+                         + _listAvailAbin[index].binhead.size;
             }
             return false;
         }
