@@ -290,7 +290,6 @@ namespace Atmel_Module
         /// </summary>
         public static byte[] Convertwritedata(byte[] src, bool isBootstrap)
         {
-            uint i;
             uint structsize = (uint)Marshal.SizeOf(typeof(BinHead));
             byte[] result;
 
@@ -318,8 +317,7 @@ namespace Atmel_Module
 
                 if (isBootstrap)
                 {
-                    uint pmeccvalue = NANDFlashpmecc;
-                    byte[] section = new byte[] { (byte)(pmeccvalue & 0xFFu), (byte)((pmeccvalue >> 8) & 0xFFu), (byte)((pmeccvalue >> 16) & 0xFFu), (byte)((pmeccvalue >> 24) & 0xFFu) };
+                    byte[] section = new byte[] { (byte)(NANDFlashpmecc & 0xFFu), (byte)((NANDFlashpmecc >> 8) & 0xFFu), (byte)((NANDFlashpmecc >> 16) & 0xFFu), (byte)((NANDFlashpmecc >> 24) & 0xFFu) };
 
                     // For example a 10000-byte body with 2048-byte pages: 10000 + 208 = 10208,
                     // rounded up to 10240.
@@ -335,8 +333,7 @@ namespace Atmel_Module
                 }
                 else
                 {
-                    i = (uint)Splitsize(src.Length, (int)page);
-                    buffer = Enumerable.Repeat((byte)0xff, (int)i).ToArray();
+                    buffer = Enumerable.Repeat((byte)0xff, Splitsize(src.Length, (int)page)).ToArray();
                     Array.Copy(src, 0, buffer, 0, src.Length);
                 }
                 result = buffer;
@@ -350,7 +347,6 @@ namespace Atmel_Module
         /// </summary>
         public static byte[] Convertwritedata(ATMELChipType chiptype, byte[] src, bool isBootstrap)
         {
-            uint i;
             uint structsize = (uint)Marshal.SizeOf(typeof(BinHead));
             byte[] result = null;
 
@@ -380,8 +376,7 @@ namespace Atmel_Module
 
                     if (isBootstrap)
                     {
-                        uint pmeccvalue = NANDFlashpmecc;
-                        byte[] section = new byte[] { (byte)(pmeccvalue & 0xFFu), (byte)((pmeccvalue >> 8) & 0xFFu), (byte)((pmeccvalue >> 16) & 0xFFu), (byte)((pmeccvalue >> 24) & 0xFFu) };
+                        byte[] section = new byte[] { (byte)(NANDFlashpmecc & 0xFFu), (byte)((NANDFlashpmecc >> 8) & 0xFFu), (byte)((NANDFlashpmecc >> 16) & 0xFFu), (byte)((NANDFlashpmecc >> 24) & 0xFFu) };
 
                         uint size = Splitsize((uint)src.Length - structsize + (uint)(52 * section.Length), page);
                         buffer = Enumerable.Repeat((byte)0xff, (int)size).ToArray();
@@ -394,8 +389,7 @@ namespace Atmel_Module
                     }
                     else
                     {
-                        i = (uint)Splitsize(src.Length, (int)page);
-                        buffer = Enumerable.Repeat((byte)0xff, (int)i).ToArray();
+                        buffer = Enumerable.Repeat((byte)0xff, Splitsize(src.Length, (int)page)).ToArray();
                         Array.Copy(src, 0, buffer, 0, src.Length);
                     }
                     result = buffer;
@@ -413,14 +407,13 @@ namespace Atmel_Module
         {
             uint flashaddr, datasize, erasesize = 0, writesize;
             uint i = 0;
-            BinHead head = new BinHead();
-            head = (BinHead)ConvertFunction.ByteArrayToStructure(array, typeof(BinHead), 0);
+            BinHead head = (BinHead)ConvertFunction.ByteArrayToStructure(array, typeof(BinHead), 0);
 
             flashaddr = head.flashaddr;
             datasize = head.size + (uint)Marshal.SizeOf(typeof(BinHead));
 
             // Only an image with flash address 0 is treated as the bootstrap.
-            byte[] buffer = Convertwritedata(array, (flashaddr == 0) ? true : false);
+            byte[] buffer = Convertwritedata(array, flashaddr == 0);
             datasize = (uint)buffer.Length;
 
             Console.WriteLine("Type:{0}, Flash Addr:0x{1:X8}, Total Size:{2}", head.type, head.flashaddr, datasize);
@@ -550,8 +543,7 @@ namespace Atmel_Module
 
                 read_i = dll.Read_UInt(samBin_addr + 4 * 1);
                 read_i = dll.Read_UInt(samBin_addr + 4 * 2);
-                read_i = dll.Read_UInt(samBin_addr + 4 * 3);
-                diskSize = read_i;
+                diskSize = dll.Read_UInt(samBin_addr + 4 * 3);
                 read_i = dll.Read_UInt(samBin_addr + 4 * 4);
                 read_i = dll.Read_UInt(samBin_addr + 4 * 5);
                 read_i = dll.Read_UInt(samBin_addr + 4 * 6);
@@ -638,14 +630,11 @@ namespace Atmel_Module
                 read_i = dll.Read_UInt(samBin_addr + 4 * 2);
                 read_i = dll.Read_UInt(samBin_addr + 4 * 3);
 
-                read_i = dll.Read_UInt(samBin_addr + 4 * 4);
                 // The order of these reads follows the routine's result layout: write size, page
                 // size, page count, then pages per block.
-                NANDFlashWriteSize = read_i;
-                read_i = dll.Read_UInt(samBin_addr + 4 * 5);
-                NANDFlashpagesize = read_i;
-                read_i = dll.Read_UInt(samBin_addr + 4 * 6);
-                NANDFlashpagecount = read_i;
+                NANDFlashWriteSize = dll.Read_UInt(samBin_addr + 4 * 4);
+                NANDFlashpagesize = dll.Read_UInt(samBin_addr + 4 * 5);
+                NANDFlashpagecount = dll.Read_UInt(samBin_addr + 4 * 6);
                 // For example 0x800-byte pages times 0x10000 pages gives 0x8000000 bytes; larger
                 // products wrap in uint.
                 diskSize = NANDFlashpagesize * NANDFlashpagecount;
@@ -772,9 +761,9 @@ namespace Atmel_Module
             return err_code;
         }
 
-        public static int ATMEL_write_data(uint addr, byte[] read_data, uint read_size)
+        public static int ATMEL_write_data(uint addr, byte[] write_data, uint write_size)
         {
-            dll.Write_Data(addr, read_data, (int)read_size);
+            dll.Write_Data(addr, write_data, (int)write_size);
             return err_code;
         }
     }
