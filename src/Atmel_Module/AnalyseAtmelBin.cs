@@ -282,7 +282,7 @@ namespace Atmel_Module
             List<AtmelBinInfo> listResult = new List<AtmelBinInfo>();
             byte[] temp = null;
             BinHead binhead;
-            UInt32 lenghtOfFile = 0;
+            UInt32 lengthOfFile = 0;
             UInt32 address = 0;
             UInt32 counter = 0;
             UInt32 binheadsize = (UInt32)System.Runtime.InteropServices.Marshal.SizeOf(
@@ -292,8 +292,8 @@ namespace Atmel_Module
             try
             {
                 file = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read, 2048, false);
-                lenghtOfFile = (UInt32)file.Length;
-                while (address < lenghtOfFile)
+                lengthOfFile = (UInt32)file.Length;
+                while (address < lengthOfFile)
                 {
                     temp = new byte[binheadsize];
                     file.Seek(address, SeekOrigin.Begin);
@@ -370,7 +370,7 @@ namespace Atmel_Module
             AtmelBin atmelbin;
 
             int invalidcounter = 0;
-            int vailidcounter = 0;
+            int validcounter = 0;
             UInt32 AvailAbinSize = 0;
 
             byte[] temp = null;
@@ -401,7 +401,7 @@ namespace Atmel_Module
                         }
                     }
 
-                    ++vailidcounter;
+                    ++validcounter;
                     // AvailAbinSize sums whole file lengths, headers included, and feeds both
                     // commands.
                     AvailAbinSize += (uint)temp.Count();
@@ -424,7 +424,7 @@ namespace Atmel_Module
                 BinCommand binCommand = (BinCommand)Common_Method.ConvertFunction.ByteArrayToStructure(temp,
                         typeof(BinCommand), 0);
                 encode.GetBytes(_downloadCommand, 0, _downloadCommand.Length, binCommand.command, 0);
-                string strdata = vailidcounter.ToString("X2", System.Globalization.CultureInfo.InvariantCulture);
+                string strdata = validcounter.ToString("X2", System.Globalization.CultureInfo.InvariantCulture);
                 encode.GetBytes(strdata, 0, strdata.Length, binCommand.count, 0);
                 strdata = AvailAbinSize.ToString("X8", System.Globalization.CultureInfo.InvariantCulture);
                 encode.GetBytes(strdata, 0, strdata.Length, binCommand.size, 0);

@@ -134,7 +134,7 @@ namespace Atmel_Module
         // Read 32-bit Word
         public UInt32 Read_UInt(UInt32 addr)
         {
-            int lenght, readlength;
+            int length, readlength;
             string strCmd;
             if (addr > 0xFFFFFF) // arch 9x60 or higher
                 strCmd = "w" + addr.ToString("X8", System.Globalization.CultureInfo.InvariantCulture) + ",#";
@@ -143,19 +143,19 @@ namespace Atmel_Module
 
             byte[] cmd = encode.GetBytes(strCmd);
             connection.Write(cmd);
-            lenght = 0;
+            length = 0;
             // Reads until four bytes arrive or a read returns zero, reusing cmd as the buffer.
-            while (4 != lenght)
+            while (4 != length)
             {
-                readlength = connection.Read(cmd, lenght, 4 - lenght);
+                readlength = connection.Read(cmd, length, 4 - length);
                 if (0 == readlength)
                 {
                     break;
                 }
-                lenght += readlength;
+                length += readlength;
             }
 
-            if (4 != lenght)
+            if (4 != length)
             {
                 Console.WriteLine("SAM-BA: {0}", Common_Method.Properties.Resources.MSG_READ_INT_ERROR);
                 throw new Exception(Common_Method.Properties.Resources.MSG_READ_INT_ERROR);
@@ -176,18 +176,18 @@ namespace Atmel_Module
             string strCmd = "R" + addr.ToString("X8", System.Globalization.CultureInfo.InvariantCulture)
                             + "," + size.ToString("X8", System.Globalization.CultureInfo.InvariantCulture) + "#";
             connection.Write(encode.GetBytes(strCmd));
-            int lenght = 0;
-            while (size != lenght)
+            int length = 0;
+            while (size != length)
             {
-                int readlength = connection.Read(data, lenght, size - lenght);
+                int readlength = connection.Read(data, length, size - length);
                 if (0 == readlength)
                 {
                     break;
                 }
-                lenght += readlength;
+                length += readlength;
             }
 
-            if (size != lenght)
+            if (size != length)
             {
                 Console.WriteLine("SAM-BA: {0}", Common_Method.Properties.Resources.MSG_READ_DATA_ERROR);
                 throw new Exception(Common_Method.Properties.Resources.MSG_READ_DATA_ERROR);
