@@ -357,8 +357,7 @@ namespace Common_Method
                 // Store the pathname of the device that posted the notification. 
                 // The name appears to be a null-terminated Unicode string.
 
-                string text = System.Text.Encoding.Unicode.GetString(devBroadcastDeviceInterface.dbcc_name, 0, deviceNameLength);
-                return text;
+                return System.Text.Encoding.Unicode.GetString(devBroadcastDeviceInterface.dbcc_name, 0, deviceNameLength);
             }
             else
                 return null;
@@ -454,7 +453,7 @@ namespace Common_Method
                     Debug.WriteLine("  Flags = " + deviceInterfaceData.Flags.ToString("x", CultureInfo.InvariantCulture));
 
                     // Get the required buffer size.  
-                    UInt32 requeiredSize = 0;
+                    UInt32 requiredSize = 0;
                     // This first call, with no buffer, only reports the required size, so
                     // ERROR_INSUFFICIENT_BUFFER is the expected result.
                     success = DeviceManagementApiDeclarations.SetupDiGetDeviceInterfaceDetail(
@@ -462,7 +461,7 @@ namespace Common_Method
                          ref deviceInterfaceData, // Get detail about this device.
                          IntPtr.Zero, // Don't need any detail data for this 1st call.
                          0, // Data buffer size is 0.
-                         ref requeiredSize,
+                         ref requiredSize,
                          IntPtr.Zero);// Don't need device info data for this 1st call.
 
                     if (!success)
@@ -476,7 +475,7 @@ namespace Common_Method
                     IntPtr devdetail = IntPtr.Zero;
                     try
                     {
-                        devdetail = Marshal.AllocHGlobal((int)requeiredSize);
+                        devdetail = Marshal.AllocHGlobal((int)requiredSize);
                         // cbSize must be the size of the fixed detail structure, not the buffer
                         // size. With alignment that is 8 on 64-bit and 4 + character size on
                         // 32-bit (6 for Unicode). A wrong value makes the next call fail.
@@ -489,8 +488,8 @@ namespace Common_Method
                             deviceInfoSet,
                             ref deviceInterfaceData,   // Get detail about this device.
                             devdetail, //This buffer gets device interface detail data.
-                            requeiredSize, //The size of the buffer 
-                            ref requeiredSize,  //Get the required buffer size
+                            requiredSize, //The size of the buffer 
+                            ref requiredSize,  //Get the required buffer size
                             ref deviceInfoData); //This buffer gets device information data.
                         if (!success)
                             throw APIException.Win32("Failed to get device interface details.");
