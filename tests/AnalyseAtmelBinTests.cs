@@ -58,7 +58,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(0, 0x00465842u, true)]      // the second magic number
+        [InlineData(0, AnalyseAtmelBin.BXFF_MAGIC_NUMBER, true)] // the second magic number
         [InlineData(0, 0x12345678u, false)]     // unknown magic
         [InlineData(24, 1u, false)]             // size differs from uncompresssize
         [InlineData(4, 0u, false)]              // type no use

@@ -1,3 +1,4 @@
+using Atmel_Module;
 using System;
 using System.IO;
 using Xunit;
@@ -15,7 +16,7 @@ namespace Tests
         public static byte[] Make(byte type, uint flashaddr, byte[] body, byte subtype = 0, byte compress = 0, uint uncompresssize = 0)
         {
             byte[] image = new byte[64 + body.Length];
-            BitConverter.GetBytes(0x00465841u).CopyTo(image, 0);
+            BitConverter.GetBytes(AnalyseAtmelBin.AXFF_MAGIC_NUMBER).CopyTo(image, 0);
             image[4] = type;
             image[5] = subtype;
             image[6] = compress;
