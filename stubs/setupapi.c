@@ -1,6 +1,6 @@
 /*
  * Stand-in for Windows' setupapi.dll and user32.dll under Mono, built as libsetupapi.so and
- * libuser32.so into the output folders. It serves the devices listed in the text file named by the
+ * libuser32.so into the test output folder. It serves the devices listed in the text file named by the
  * environment variable SETUPAPI_DEVICES, a device a line, tab-separated: interface class GUID,
  * device path, service, device description, friendly name, bus-reported description, location
  * information, hardware IDs separated by ';'. An empty field is a property the device lacks.
